@@ -9,7 +9,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using NorriLix.Desktop.Cloud;
-using NorriLix.Desktop.Cloud.SpeechApiClient;
+using static NorriLix.Desktop.Cloud.SpeechApiClient;
 using NorriLix.Desktop.Domain;
 using NorriLix.Desktop.Services;
 using NorriLix.Desktop.Services.Configuration;

@@ -283,7 +283,7 @@ public sealed class ChecklistPlaybackService : IDisposable
         return audioFilePath;
     }
 
-    private static string ComputeCacheKey(
+    internal static string ComputeCacheKey(
         string aircraftFamily,
         string checklistId,
         string language,
@@ -295,7 +295,7 @@ public sealed class ChecklistPlaybackService : IDisposable
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(input))).ToLowerInvariant();
     }
 
-    private static byte[] DecodeAudioBytes(string audioUrl)
+    internal static byte[] DecodeAudioBytes(string audioUrl)
     {
         const string prefix = "data:audio/mpeg;base64,";
         var payload = audioUrl.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)

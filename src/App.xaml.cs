@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace NorriLix.Desktop;
+
+public partial class App : Application
+{
+}
