@@ -76,7 +76,7 @@ public sealed class LicenseApiClient
         }
     }
 
-    private static async Task<string> TryReadErrorAsync(HttpResponseMessage response, CancellationToken cancellationToken)
+    internal static async Task<string> TryReadErrorAsync(HttpResponseMessage response, CancellationToken cancellationToken)
     {
         try
         {

@@ -186,6 +186,8 @@ public partial class DesktopShellWindow : Window
             SetAudioGenerationBusyState(true);
             var request = BuildRequestFromForm();
             var generated = await CreateSpeechClient().GenerateSpeechesAsync(request, LicenseKeyTextBox.Text.Trim(), UserEmailTextBox.Text.Trim());
+            // Automation plays from this saved package, found again by the request's hash.
+            await _speechPackageCache.SaveAsync(request, generated);
             // The profile is saved only after generation succeeds. If saving throws, the rows
             // below are not rebuilt.
             await CreateSpeechClient().SaveActiveProfileAsync(request, OriginIcaoTextBox.Text.Trim(), DestinationIcaoTextBox.Text.Trim(), LicenseKeyTextBox.Text.Trim(), UserEmailTextBox.Text.Trim());
