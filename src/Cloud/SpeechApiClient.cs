@@ -1,6 +1,5 @@
 using System.Net.Http.Json;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using NorriLix.Desktop.Domain;
 
 namespace NorriLix.Desktop.Cloud;
@@ -8,10 +7,7 @@ namespace NorriLix.Desktop.Cloud;
 public sealed class SpeechApiClient
 {
     // The portal reads camelCase names and speech types by name, not number.
-    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web)
-    {
-        Converters = { new JsonStringEnumConverter() },
-    };
+    private static readonly JsonSerializerOptions JsonOptions = Services.JsonOptions.Web;
 
     private readonly HttpClient _httpClient;
 

@@ -295,13 +295,16 @@ public partial class DesktopShellWindow : Window
             package,
             message => Dispatcher.InvokeAsync(() => AppendLog(message)),
             simulatorEvent => Dispatcher.InvokeAsync(() => ShowSimulatorEvent(simulatorEvent)));
+        var plannedCruiseAltitudeFt = ParsePlannedCruiseAltitudeFt(CruiseAltitudeTextBox.Text);
         _automationCancellation = new CancellationTokenSource();
+        var cancellationToken = _automationCancellation.Token;
         StartAutomationButton.IsEnabled = false;
         StopAutomationButton.IsEnabled = true;
         AppendLog($"Automation started for {simulatorLabel} with {package.Announcements.Count} cached announcement(s).");
         try
         {
-            await Task.Run(() => automation.RunAsync(ParsePlannedCruiseAltitudeFt(CruiseAltitudeTextBox.Text), _automationCancellation.Token));
+            // Off the UI thread, so the adapter's waits never stall the window.
+            await Task.Run(() => automation.RunAsync(plannedCruiseAltitudeFt, cancellationToken), cancellationToken);
             AppendLog("Automation ended: the simulator stream finished.");
         }
         catch (OperationCanceledException)
