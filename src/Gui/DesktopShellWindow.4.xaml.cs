@@ -70,6 +70,7 @@ public partial class DesktopShellWindow : Window
         foreach (var option in SpeechOptions)
         {
             var checkBox = new CheckBox { Content = option.Label, Tag = option.Type, IsChecked = true, Margin = new Thickness(0, 2, 12, 2) };
+            checkBox.ToolTip = Boeing737PmCallouts.Contains(option.Type) ? "Pilot-monitoring callout of the Boeing 737 family" : null;
             _speechOptionCheckBoxes.Add(checkBox);
             SpeechOptionsPanel.Children.Add(checkBox);
         }
