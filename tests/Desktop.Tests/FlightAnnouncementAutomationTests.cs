@@ -47,9 +47,7 @@ public sealed class FlightAnnouncementAutomationTests : IDisposable
         Assert.NotNull(package);
         var recorder = new PlaybackRecorder();
         var events = new List<SimulatorEvent>();
-        var previousScript = Environment.GetEnvironmentVariable("SIMCONNECT_STANDIN_SCRIPT");
-        Environment.SetEnvironmentVariable("SIMCONNECT_STANDIN_SCRIPT", scriptPath);
-        try
+        using (new StandInEnvironment(("SIMCONNECT_STANDIN_SCRIPT", scriptPath)))
         {
             var automation = new FlightAnnouncementAutomation(
                 new MsfsSimConnectAdapter("msfs2024", "MSFS 2024", new AircraftProfileCatalog()),
@@ -61,10 +59,6 @@ public sealed class FlightAnnouncementAutomationTests : IDisposable
             // After the last row the simulator quits and the adapter cannot reconnect: that failure
             // reaches the caller once the queued audio has played.
             await Assert.ThrowsAsync<COMException>(() => automation.RunAsync(null).WaitAsync(TimeSpan.FromSeconds(60)));
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("SIMCONNECT_STANDIN_SCRIPT", previousScript);
         }
 
         Assert.Equal(
