@@ -803,6 +803,7 @@ public sealed class MsfsSimConnectAdapter : ISimulatorAdapter
                 ["parking_brake"] = snapshot.ParkingBrake.ToString(),
                 ["beacon_on"] = snapshot.BeaconLightOn.ToString(),
                 ["no_smoking_dn"] = snapshot.NoSmokingState.ToString("F0"),
+                ["seatbelt_on"] = snapshot.SeatbeltSignOn.ToString(),
                 ["starter2_pos"] = snapshot.Starter2Position?.ToString("F0") ?? "n/a",
                 ["door_open"] = snapshot.DoorOpen.ToString(),
                 ["doors_closed"] = snapshot.DoorsClosed.ToString(),

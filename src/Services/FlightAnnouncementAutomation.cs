@@ -48,6 +48,7 @@ public sealed class FlightAnnouncementAutomation(
     public async Task RunAsync(double? plannedCruiseAltitudeFt, CancellationToken cancellationToken = default)
     {
         var sequence = new FlightSequenceStateMachine();
+        var synced = false;
         // One queue entry per trigger, so a trigger's items share one intercom pickup and hangup.
         var queue = Channel.CreateUnbounded<IReadOnlyList<AnnouncementPlaybackItem>>();
         var player = PlayQueueAsync(queue.Reader, cancellationToken);
@@ -56,6 +57,25 @@ public sealed class FlightAnnouncementAutomation(
             await foreach (var simulatorEvent in adapter.StreamEventsAsync(plannedCruiseAltitudeFt, cancellationToken))
             {
                 onEvent?.Invoke(simulatorEvent);
+                if (simulatorEvent.Type == "flight_snapshot")
+                {
+                    // A start at the gate or in flight passes, silently, the steps the aircraft is
+                    // already past; a finished flight, parked and shut down, lets the next one begin.
+                    var snapshot = ToFlightSnapshot(simulatorEvent);
+                    if (!synced)
+                    {
+                        sequence.SyncFromSnapshot(snapshot);
+                        synced = true;
+                    }
+
+                    if (sequence.ShouldResetFor(snapshot))
+                    {
+                        sequence.Reset();
+                    }
+
+                    continue;
+                }
+
                 if (simulatorEvent.Type != "announcement_trigger")
                 {
                     continue;
@@ -83,6 +103,43 @@ public sealed class FlightAnnouncementAutomation(
             queue.Writer.Complete();
             await player;
         }
+    }
+
+    /// <summary>
+    /// The snapshot a flight_snapshot event describes, under the keys the MSFS adapter writes.
+    /// </summary>
+    private static FlightSnapshot ToFlightSnapshot(SimulatorEvent snapshotEvent)
+    {
+        var data = snapshotEvent.Data;
+        bool Flag(string key) => bool.Parse(data[key]);
+        double Number(string key) => double.Parse(data[key]);
+        return new(
+            data["simulator"],
+            snapshotEvent.OccurredAt,
+            data["aircraft_name"],
+            data["aircraft_icao"],
+            Flag("on_ground"),
+            Number("altitude_ft"),
+            Number("height_agl_ft"),
+            Number("vertical_speed_fpm"),
+            Number("ground_speed_kt"),
+            Flag("parking_brake"),
+            Flag("beacon_on"),
+            Number("no_smoking_dn"),
+            Flag("strobe_on"),
+            Flag("seatbelt_on"),
+            CabinReady: Flag("doors_closed"),
+            DoorOpen: Flag("door_open"),
+            DoorsClosed: Flag("doors_closed"),
+            Starter2Position: double.TryParse(data["starter2_pos"], out var starter2) ? starter2 : null,
+            PushbackActive: Flag("pushback_active"),
+            FlapsExtended: Flag("flaps_extended"),
+            EngineN1Percent: Number("engine_n1_percent"),
+            LnavActive: Flag("lnav_active"),
+            VnavSpeedActive: Flag("vnav_speed_active"),
+            SpeedbrakesDeployed: Flag("speedbrakes_deployed"),
+            ReversesDeployed: Flag("reverses_deployed"),
+            TurbulenceLevel: data["turbulence"]);
     }
 
     private List<AnnouncementPlaybackItem> MapToPlaybackItems(TriggeredAnnouncement announcement)

@@ -37,9 +37,14 @@ public sealed class SimConnect : IDisposable
     public SimConnect(string szName, IntPtr hWnd, uint UserEventWin32, WaitHandle hEventHandle, uint ConfigIndex)
     {
         string? script = Environment.GetEnvironmentVariable("SIMCONNECT_STANDIN_SCRIPT");
-        if (!File.Exists(script) || FinishedScripts.ContainsKey(Path.GetFullPath(script)))
+        if (!File.Exists(script))
         {
             throw new COMException("No simulator is running (SIMCONNECT_STANDIN_SCRIPT names no flight script to play).", unchecked((int)0x80004005));
+        }
+
+        if (FinishedScripts.ContainsKey(Path.GetFullPath(script)))
+        {
+            throw new COMException("The simulator has quit (the flight script SIMCONNECT_STANDIN_SCRIPT names has played to its end).", unchecked((int)0x80004005));
         }
 
         _scriptPath = Path.GetFullPath(script);

@@ -45,27 +45,43 @@ public sealed class FlightAnnouncementAutomationTests : IDisposable
         await SavePackageAsync(cache, SpeechType.Boarding, SpeechType.DoorClosed, SpeechType.Welcome, SpeechType.DoorCheck, SpeechType.PmN1Toga, SpeechType.PmThrustSet);
         var package = await cache.LoadAsync(Request(SpeechType.Boarding, SpeechType.DoorClosed, SpeechType.Welcome, SpeechType.DoorCheck, SpeechType.PmN1Toga, SpeechType.PmThrustSet));
         Assert.NotNull(package);
-        var recorder = new PlaybackRecorder();
         var events = new List<SimulatorEvent>();
-        using (new StandInEnvironment(("SIMCONNECT_STANDIN_SCRIPT", scriptPath)))
-        {
-            var automation = new FlightAnnouncementAutomation(
-                new MsfsSimConnectAdapter("msfs2024", "MSFS 2024", new AircraftProfileCatalog()),
-                recorder,
-                package,
-                _ => { },
-                events.Add);
-
-            // After the last row the simulator quits and the adapter cannot reconnect: that failure
-            // reaches the caller once the queued audio has played.
-            await Assert.ThrowsAsync<COMException>(() => automation.RunAsync(null).WaitAsync(TimeSpan.FromSeconds(60)));
-        }
+        var recorder = await RunMsfsStandInAsync(scriptPath, package, events.Add);
 
         Assert.Equal(
             ["pickup", "Boarding", "hangup", "pickup", "DoorClosed", "hangup", "pickup", "Welcome", "hangup", "pickup", "DoorCheck", "hangup", "PmN1Toga", "PmThrustSet"],
             recorder.Played.Select(played => played.Sound));
         Assert.True(recorder.Played[^1].AtMs - recorder.Played[^2].AtMs >= 1900, "thrust set follows N1 TOGA after a delay");
         Assert.Contains(events, simulatorEvent => simulatorEvent.Type == "flight_snapshot");
+    }
+
+    [Fact]
+    public async Task AGateStartWithTheSignAlreadyOnPlaysTheClimbAnnouncement()
+    {
+        // Boarded before automation started: the welcome moment has passed, so the climb is next.
+        var scriptPath = Path.Combine(_folder, "gate-start.csv");
+        File.WriteAllText(scriptPath, """
+            SIM ON GROUND,INDICATED ALTITUDE,VERTICAL SPEED,BRAKE PARKING POSITION,LIGHT BEACON,CABIN SEATBELTS ALERT SWITCH,G FORCE,TITLE,ATC MODEL
+            1,30,0,1,1,1,1,Test Airliner,TST
+            0,10400,2400,0,1,1,1,Test Airliner,TST
+            """);
+        var package = await SavePackageAsync(new SpeechPackageCache(_folder), SpeechType.AfterTakeoffPilot, SpeechType.AfterTakeoffCabin);
+
+        var recorder = await RunMsfsStandInAsync(scriptPath, package);
+
+        Assert.Equal(["pickup", "AfterTakeoffPilot", "AfterTakeoffCabin", "hangup"], recorder.Played.Select(played => played.Sound));
+    }
+
+    [Fact]
+    public async Task AShutDownAfterAFinishedFlightLetsTheNextFlightBeWelcomed()
+    {
+        var package = await SavePackageAsync(new SpeechPackageCache(_folder), SpeechType.Welcome);
+        var recorder = new PlaybackRecorder();
+        string[] flight = ["WelcomeReady", "PushbackStarted", "BeforeTakeoff", "PassingTenThousandClimb", "CabinService", "DescentStarted", "PassingTenThousandDescent", "AfterLandingFlapsUp", "BeaconLightsOff"];
+
+        await new FlightAnnouncementAutomation(new ScriptedAdapter([.. flight, ShutDown, "WelcomeReady"]), recorder, package, _ => { }).RunAsync(null);
+
+        Assert.Equal(["pickup", "Welcome", "hangup", "pickup", "Welcome", "hangup"], recorder.Played.Select(played => played.Sound));
     }
 
     [Fact]
@@ -87,6 +103,25 @@ public sealed class FlightAnnouncementAutomationTests : IDisposable
         Assert.Contains(log, line => line.Contains("PushbackStarted failed"));
         Assert.Contains(log, line => line.Contains("no BeforeTakeoffCabin audio"));
         Assert.Contains(log, line => line.StartsWith("BeforeTakeoff held back"));
+    }
+
+    // The SimConnect stand-in plays the script; after its last row the simulator quits and the
+    // adapter cannot reconnect: that failure reaches the caller once the queued audio has played.
+    private static async Task<PlaybackRecorder> RunMsfsStandInAsync(string scriptPath, CachedSpeechPackage package, Action<SimulatorEvent>? onEvent = null)
+    {
+        var recorder = new PlaybackRecorder();
+        using (new StandInEnvironment(("SIMCONNECT_STANDIN_SCRIPT", scriptPath)))
+        {
+            var automation = new FlightAnnouncementAutomation(
+                new MsfsSimConnectAdapter("msfs2024", "MSFS 2024", new AircraftProfileCatalog()),
+                recorder,
+                package,
+                _ => { },
+                onEvent);
+            await Assert.ThrowsAsync<COMException>(() => automation.RunAsync(null).WaitAsync(TimeSpan.FromSeconds(60)));
+        }
+
+        return recorder;
     }
 
     private static SpeechRequest Request(params SpeechType[] types) =>
@@ -123,8 +158,22 @@ public sealed class FlightAnnouncementAutomationTests : IDisposable
         }
     }
 
+    // A ScriptedAdapter step that is a parked, shut-down aircraft's snapshot instead of a trigger.
+    private const string ShutDown = "ShutDown";
+
     private sealed class ScriptedAdapter(params string[] triggers) : ISimulatorAdapter
     {
+        // Under the keys the MSFS adapter writes a flight_snapshot event.
+        private static readonly Dictionary<string, string> ShutDownSnapshot = new()
+        {
+            ["simulator"] = "msfs2024", ["aircraft_name"] = "Test Airliner", ["aircraft_icao"] = "TST", ["turbulence"] = "none",
+            ["on_ground"] = "True", ["parking_brake"] = "True", ["seatbelt_on"] = "False", ["beacon_on"] = "False", ["strobe_on"] = "False",
+            ["door_open"] = "False", ["doors_closed"] = "True", ["pushback_active"] = "False", ["flaps_extended"] = "False",
+            ["lnav_active"] = "False", ["vnav_speed_active"] = "False", ["speedbrakes_deployed"] = "False", ["reverses_deployed"] = "False",
+            ["altitude_ft"] = "30", ["height_agl_ft"] = "0", ["vertical_speed_fpm"] = "0", ["ground_speed_kt"] = "0",
+            ["no_smoking_dn"] = "0", ["engine_n1_percent"] = "0", ["starter2_pos"] = "n/a"
+        };
+
         public string Name => "Scripted";
 
         public string Transport => "none";
@@ -136,7 +185,9 @@ public sealed class FlightAnnouncementAutomationTests : IDisposable
             foreach (var trigger in triggers)
             {
                 await Task.Yield();
-                yield return new("announcement_trigger", DateTimeOffset.UtcNow, Name, new Dictionary<string, string> { ["trigger"] = trigger, ["reason"] = "scripted" });
+                yield return trigger == ShutDown
+                    ? new("flight_snapshot", DateTimeOffset.UtcNow, Name, ShutDownSnapshot)
+                    : new("announcement_trigger", DateTimeOffset.UtcNow, Name, new Dictionary<string, string> { ["trigger"] = trigger, ["reason"] = "scripted" });
             }
         }
     }
