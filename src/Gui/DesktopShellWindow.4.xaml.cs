@@ -141,6 +141,16 @@ public partial class DesktopShellWindow : Window
 
     private async void Window_OnLoaded(object sender, RoutedEventArgs e)
     {
+        await LoadPortalListsAsync();
+        RefreshChecklistAssistantUi();
+        await RefreshLicenseInfoAsync();
+    }
+
+    /// <summary>
+    /// Fetches the custom checklists and voice commands with the saved portal URL, key and e-mail.
+    /// </summary>
+    private async Task LoadPortalListsAsync()
+    {
         try
         {
             var speechClient = CreateSpeechClient();
@@ -152,9 +162,6 @@ public partial class DesktopShellWindow : Window
         {
             AppendLog("Custom checklists and voice commands could not be loaded: " + FormatDesktopError(error));
         }
-
-        RefreshChecklistAssistantUi();
-        await RefreshLicenseInfoAsync();
     }
 
     private void Window_OnClosing(object? sender, CancelEventArgs e)
@@ -221,7 +228,7 @@ public partial class DesktopShellWindow : Window
         RefreshChecklistAssistantUi();
     }
 
-    private void SaveSettingsButton_OnClick(object sender, RoutedEventArgs e)
+    private async void SaveSettingsButton_OnClick(object sender, RoutedEventArgs e)
     {
         _preferences = new DesktopPreferences(
             SimBriefUsername: SimBriefUsernameTextBox.Text.Trim(),
@@ -242,8 +249,10 @@ public partial class DesktopShellWindow : Window
             PttHotkey: string.IsNullOrWhiteSpace(PttHotkeyTextBox.Text) ? DesktopPreferences.Default.PttHotkey : PttHotkeyTextBox.Text.Trim());
         _preferencesStore.Save(_preferences);
         RegisterPttHotkey();
-        RefreshChecklistAssistantUi();
         AppendLog("Settings saved.");
+        // The portal's lists follow the saved URL, key and e-mail without a restart.
+        await LoadPortalListsAsync();
+        RefreshChecklistAssistantUi();
     }
 
     /// <summary>
@@ -377,7 +386,7 @@ public partial class DesktopShellWindow : Window
     private static string FormatDesktopError(Exception error) => error switch
     {
         TaskCanceledException => "The request timed out.",
-        HttpRequestException { StatusCode: null } => "The server could not be reached: " + error.Message,
+        HttpRequestException { HttpRequestError: HttpRequestError.ConnectionError or HttpRequestError.NameResolutionError } => "The server could not be reached: " + error.Message,
         _ => error.Message
     };
 
