@@ -211,7 +211,13 @@ public sealed class MsfsSimConnectAdapter : ISimulatorAdapter
                 yield return CreateProfileSelectedEvent(currentProfile, selectedProfile.Mode, _aircraftTitle, _aircraftIcao);
             }
 
-            RefreshPmdgNativeStatus();
+            // Only a PMDG profile with the header runs the bridge; for any other the status set by
+            // the subscription or a client-data callback stands.
+            if (ShouldUsePmdgSdk(currentProfile) && _pmdgFieldCatalog.HeaderPath is not null)
+            {
+                RefreshPmdgNativeStatus();
+            }
+
             // The status event fires only when the configured flag, the receiving flag or the
             // detail text changes. Payload type changes alone do not re-emit it. A blank status
             // never emits.
@@ -531,9 +537,14 @@ public sealed class MsfsSimConnectAdapter : ISimulatorAdapter
     private void EnsurePmdgClientDataSubscription(AircraftAutomationProfile profile, string aircraftTitle)
     {
         // Only the two profile ids in ShouldUsePmdgSdk start the native client. For every other
-        // profile the overlay stays unsubscribed and only a status text is set.
+        // profile a running bridge stops and its overlay and flags go, so none of a previous PMDG
+        // aircraft's data reaches this one; only a status text is set.
         if (!ShouldUsePmdgSdk(profile))
         {
+            _pmdgNativeClient.Dispose();
+            _latestPmdgOverlay = null;
+            _pmdgClientDataConfigured = false;
+            _pmdgClientDataReceived = false;
             _pmdgClientDataStatus = "Current aircraft profile does not require PMDG SDK overlay.";
             return;
         }

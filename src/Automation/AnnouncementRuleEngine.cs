@@ -90,7 +90,7 @@ public static class AnnouncementRuleEngine
                 AnnouncementTrigger.PushbackStarted,
                 ground2StarterEnabled
                     ? "ENG2 starter selector moved to GRD."
-                    : previous.PushbackActive != current.PushbackActive
+                    : !previous.PushbackActive && current.PushbackActive
                         ? "Pushback/tow became active."
                         : "Ground movement began with seat belt sign enabled."));
         }

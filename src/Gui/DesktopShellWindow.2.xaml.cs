@@ -551,9 +551,10 @@ public partial class DesktopShellWindow : Window
             pilotVoice,
             LicenseKeyTextBox.Text.Trim(),
             UserEmailTextBox.Text.Trim()));
-        // The file is written only after the speech request succeeds, so a failed request leaves
-        // no cache entry behind.
-        await File.WriteAllBytesAsync(audioFilePath, audioBytes);
+        // The file is written only after the speech request succeeds, and under another name
+        // first, so neither a failed request nor a failed write leaves a cache entry behind.
+        await File.WriteAllBytesAsync(audioFilePath + ".part", audioBytes);
+        File.Move(audioFilePath + ".part", audioFilePath, true);
         return audioFilePath;
     }
 }

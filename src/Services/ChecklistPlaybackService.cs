@@ -262,8 +262,8 @@ public sealed class ChecklistPlaybackService : IDisposable
         // so changing any of them fetches new audio; license key and email do not affect it.
         var cacheKey = ComputeCacheKey(aircraftFamily, checklist.Id, language, voicePreference, text);
         var audioFilePath = Path.Combine(CacheRoot, $"{cacheKey}.mp3");
-        // An existing file is reused as is; a partly written file from an interrupted write is
-        // also treated as a hit.
+        // An existing file is reused as is; it is always whole, as the write below moves a
+        // finished file into place.
         if (File.Exists(audioFilePath))
         {
             return audioFilePath;
@@ -279,7 +279,10 @@ public sealed class ChecklistPlaybackService : IDisposable
             userEmail,
             cancellationToken);
         var audioBytes = DecodeAudioBytes(audioUrl);
-        await File.WriteAllBytesAsync(audioFilePath, audioBytes, cancellationToken);
+        // Written under another name first, so a stop or write error mid-write leaves no partial
+        // file at the cached path.
+        await File.WriteAllBytesAsync(audioFilePath + ".part", audioBytes, cancellationToken);
+        File.Move(audioFilePath + ".part", audioFilePath, true);
         return audioFilePath;
     }
 

@@ -131,10 +131,11 @@ public sealed class ChecklistRecognitionService : IDisposable
 
         _commandMap = BuildCommandMap(commandList);
 
+        SpeechRecognitionEngine? engine = null;
         try
         {
             var culture = new CultureInfo("en-US");
-            var engine = new SpeechRecognitionEngine(culture);
+            engine = new SpeechRecognitionEngine(culture);
             // The grammar accepts only the expanded keys, so recognized text is expected to
             // normalize back to a map key.
             var builder = new GrammarBuilder(new Choices(_commandMap.Keys.ToArray())) { Culture = culture };
@@ -158,6 +159,13 @@ public sealed class ChecklistRecognitionService : IDisposable
         {
             _commandMap = new Dictionary<string, ChecklistCommand>(StringComparer.OrdinalIgnoreCase);
             ConfigurationError = "Windows speech recognition for English (United States) is not installed.";
+        }
+        catch
+        {
+            // Any other setup failure (no default recording device, a grammar that does not load)
+            // releases the engine built above before the error goes on.
+            engine?.Dispose();
+            throw;
         }
     }
 
@@ -720,11 +728,22 @@ public sealed class ChecklistRecognitionService : IDisposable
             RequestStop(captureDevice, ref stopRequested);
         }
 
-        await stopCompletion.Task;
-        // Flushed so the engine reads a complete file; cancellation is checked only after the
-        // device has fully stopped.
-        writer.Flush();
-        cancellationToken.ThrowIfCancellationRequested();
+        try
+        {
+            await stopCompletion.Task;
+            // Flushed so the engine reads a complete file; cancellation is checked only after the
+            // device has fully stopped.
+            writer.Flush();
+            cancellationToken.ThrowIfCancellationRequested();
+        }
+        catch
+        {
+            // The caller never gets the path of a failed capture, so its file is deleted here.
+            writer.Dispose();
+            File.Delete(filePath);
+            throw;
+        }
+
         return filePath;
     }
 
@@ -736,7 +755,8 @@ public sealed class ChecklistRecognitionService : IDisposable
     {
         for (var offset = 0; offset + 1 < bytesRecorded; offset += 2)
         {
-            if (Math.Abs(BitConverter.ToInt16(buffer, offset)) >= VoiceDetectionThreshold)
+            // Widened to int first: the magnitude of -32768 does not fit in a short.
+            if (Math.Abs((int)BitConverter.ToInt16(buffer, offset)) >= VoiceDetectionThreshold)
             {
                 return true;
             }

@@ -2,9 +2,10 @@
  * Stand-in for the native SimConnect.dll of the MSFS SDK, with only the entry points that
  * PmdgNativeSimConnectClient imports, built with gcc into a shared library named SimConnect.dll so
  * the app's DllImport finds it on Linux. The simulator "runs" while SIMCONNECT_STANDIN_SCRIPT names
- * a readable file; the PMDG 737 data block it serves is the raw PMDG_NG3_Data block in the file
- * PMDG_NG3_STANDIN_DATA names; the controls and events sent to the aircraft are appended, one line
- * each, to the file SIMCONNECT_STANDIN_LOG names, so a run shows what the app sent.
+ * a readable file, and quits once it no longer does; the PMDG 737 data block it serves is the raw
+ * PMDG_NG3_Data block in the file PMDG_NG3_STANDIN_DATA names; the controls and events sent to the
+ * aircraft are appended, one line each, to the file SIMCONNECT_STANDIN_LOG names, so a run shows
+ * what the app sent.
  */
 #include <stdint.h>
 #include <stdio.h>
@@ -15,6 +16,7 @@
 
 #define S_OK 0
 #define E_FAIL ((int32_t)0x80004005)
+#define RECV_ID_QUIT 3
 #define RECV_ID_CLIENT_DATA 16
 #define RECV_HEADER_SIZE 40
 #define MAX_NAMES 16
@@ -27,6 +29,7 @@ typedef struct {
     char names[MAX_NAMES][64];
     int count;
     int requesting;
+    int quit;
     uint32_t request_id;
     uint32_t define_id;
     double last_delivery;
@@ -111,9 +114,18 @@ int32_t SimConnect_TransmitClientEvent(void *handle, uint32_t object_id, uint32_
     return S_OK;
 }
 
-/* Delivers the data block at most once a second, as the client's SECOND period asks. */
+/* Delivers the data block at most once a second, as the client's SECOND period asks; once the
+ * simulator has quit, one quit message (a bare receive header), then failures, as a dead connection. */
 int32_t SimConnect_CallDispatch(void *handle, DispatchProc dispatch, void *context) {
     Connection *connection = handle;
+    const char *script = getenv("SIMCONNECT_STANDIN_SCRIPT");
+    if (connection->quit) return E_FAIL;
+    if (!script || access(script, R_OK) != 0) {
+        uint32_t quit[3] = {sizeof quit, 1, RECV_ID_QUIT};
+        connection->quit = 1;
+        dispatch(quit, sizeof quit, context);
+        return S_OK;
+    }
     const char *path = getenv("PMDG_NG3_STANDIN_DATA");
     if (!connection->requesting || !path || now_seconds() - connection->last_delivery < 1.0) return S_OK;
     FILE *file = fopen(path, "rb");

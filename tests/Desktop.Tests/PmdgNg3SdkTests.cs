@@ -77,6 +77,16 @@ public sealed class PmdgNg3SdkTests : IDisposable
         Assert.Equal(
             [$"SetClientData PMDG_NG3_Control event={0x00011000 + 5} parameter=1", "TransmitClientEvent PARKING_BRAKES data=1"],
             File.ReadAllLines(log));
+
+        // The simulator shuts down: the bridge stops polling and serves nothing stale.
+        File.Delete(catalog.HeaderPath!);
+        for (int i = 0; i < 100 && client.IsConfigured; i++)
+        {
+            await Task.Delay(50);
+        }
+
+        Assert.Equal(("PMDG native bridge received simulator quit.", false, false), (client.Status, client.IsConfigured, client.IsReceiving));
+        Assert.False(client.TryGetLatestOverlay(out _));
     }
 }
 

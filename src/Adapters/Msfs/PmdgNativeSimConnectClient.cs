@@ -286,9 +286,9 @@ public sealed class PmdgNativeSimConnectClient : IDisposable
 
     private void Dispatch(IntPtr pData, uint cbData, IntPtr pContext)
     {
-        // The receive header is 12 bytes before dwID and request ID, so anything shorter than
-        // HeaderSize cannot hold the fields read below.
-        if (pData == IntPtr.Zero || cbData < HeaderSize)
+        // Every message starts with the 12-byte receive header (size, version, kind); a quit is no
+        // longer than that, while a client-data block needs HeaderSize before its payload.
+        if (pData == IntPtr.Zero || cbData < 12)
         {
             return;
         }
@@ -298,6 +298,8 @@ public sealed class PmdgNativeSimConnectClient : IDisposable
         if (dwID == SimConnectRecvQuitId)
         {
             Status = "PMDG native bridge received simulator quit.";
+            // The connection is dead: ending the loop closes it and drops what it received.
+            _cts?.Cancel();
             return;
         }
 
@@ -308,7 +310,7 @@ public sealed class PmdgNativeSimConnectClient : IDisposable
             return;
         }
 
-        if (dwID != SimConnectRecvClientDataId)
+        if (dwID != SimConnectRecvClientDataId || cbData < HeaderSize)
         {
             return;
         }
@@ -345,7 +347,7 @@ public sealed class PmdgNativeSimConnectClient : IDisposable
 
     /// <summary>
     /// Safe to call twice, because the handle is zeroed and IsConfigured cleared even when Close
-    /// throws.
+    /// throws. What the closed connection received goes with it, so no stale block is served.
     /// </summary>
     private void CloseHandle()
     {
@@ -364,6 +366,12 @@ public sealed class PmdgNativeSimConnectClient : IDisposable
         finally
         {
             _handle = IntPtr.Zero;
+            IsReceiving = false;
+            lock (_sync)
+            {
+                _latestOverlay = null;
+            }
+
             IsConfigured = false;
         }
     }
