@@ -536,15 +536,15 @@ public sealed class MsfsSimConnectAdapter : ISimulatorAdapter
 
     private void EnsurePmdgClientDataSubscription(AircraftAutomationProfile profile, string aircraftTitle)
     {
-        // Only the two profile ids in ShouldUsePmdgSdk start the native client. For every other
-        // profile a running bridge stops and its overlay and flags go, so none of a previous PMDG
-        // aircraft's data reaches this one; only a status text is set.
+        // A profile change stops the bridge and drops the previous aircraft's overlay and flags,
+        // so none of its data reaches this one. Only the two profile ids in ShouldUsePmdgSdk start
+        // the native client again. For every other profile only a status text is set.
+        _pmdgNativeClient.Dispose();
+        _latestPmdgOverlay = null;
+        _pmdgClientDataConfigured = false;
+        _pmdgClientDataReceived = false;
         if (!ShouldUsePmdgSdk(profile))
         {
-            _pmdgNativeClient.Dispose();
-            _latestPmdgOverlay = null;
-            _pmdgClientDataConfigured = false;
-            _pmdgClientDataReceived = false;
             _pmdgClientDataStatus = "Current aircraft profile does not require PMDG SDK overlay.";
             return;
         }
