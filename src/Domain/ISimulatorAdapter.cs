@@ -1,5 +1,3 @@
-using NorriLix.Desktop.Domain;
-
 namespace NorriLix.Desktop.Domain;
 
 public interface ISimulatorAdapter

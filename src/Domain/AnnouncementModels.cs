@@ -1,27 +1,3 @@
-using System;
-using System.Buffers;
-using System.Buffers.Binary;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
-using Microsoft.FlightSimulator.SimConnect;
-using NAudio.Wave;
-using NAudio.Wave.SampleProviders;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Net.Http.Json;
-using System.IO;
-using System.IO.Compression;
-using System.Speech.Synthesis;
-using System.Security.Cryptography;
-using System.Runtime.CompilerServices;
-using System.Runtime.Versioning;
-using System.Text.Json;
-using System.Threading.Channels;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using Path = System.IO.Path;
-
 namespace NorriLix.Desktop.Domain;
 
 /// <summary>
