@@ -234,7 +234,7 @@ public sealed class MsfsSimConnectAdapter : ISimulatorAdapter
                 pmdgOverlay = _latestPmdgOverlay;
             }
 
-            FlightSnapshot flightSnapshot = NorriLix.Desktop.Adapters.Msfs.MsfsSnapshotMapper.Map(
+            FlightSnapshot flightSnapshot = MsfsSnapshotMapper.Map(
                 SimulatorId,
                 DateTimeOffset.UtcNow,
                 primarySnapshot,
@@ -430,7 +430,7 @@ public sealed class MsfsSimConnectAdapter : ISimulatorAdapter
     private void OnRecvClientData(SimConnect sender, SIMCONNECT_RECV_CLIENT_DATA data)
     {
         // Client-data replies for other request ids are ignored.
-        if (data.dwRequestID != unchecked((uint)ClientDataRequestId.PmdgData))
+        if (data.dwRequestID != (uint)ClientDataRequestId.PmdgData)
         {
             return;
         }
@@ -795,7 +795,7 @@ public sealed class MsfsSimConnectAdapter : ISimulatorAdapter
             });
     }
 
-    private SimulatorEvent CreateSnapshotEvent(NorriLix.Desktop.Domain.FlightSnapshot snapshot)
+    private SimulatorEvent CreateSnapshotEvent(FlightSnapshot snapshot)
     {
         return new SimulatorEvent(
             "flight_snapshot",
@@ -830,7 +830,7 @@ public sealed class MsfsSimConnectAdapter : ISimulatorAdapter
             });
     }
 
-    private SimulatorEvent CreateAnnouncementEvent(TriggeredAnnouncement triggeredAnnouncement, NorriLix.Desktop.Domain.FlightSnapshot snapshot)
+    private SimulatorEvent CreateAnnouncementEvent(TriggeredAnnouncement triggeredAnnouncement, FlightSnapshot snapshot)
     {
         return new SimulatorEvent(
             "announcement_trigger",

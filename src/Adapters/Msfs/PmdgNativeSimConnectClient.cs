@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using NorriLix.Desktop.Services;
 
 namespace NorriLix.Desktop.Adapters.Msfs;
 
@@ -18,7 +19,7 @@ public sealed class PmdgNativeSimConnectClient : IDisposable
     private const int SimConnectRecvQuitId = 3;
     private const int HeaderSize = 40;
     private readonly string _clientName;
-    private readonly NorriLix.Desktop.Services.PmdgNg3SdkFieldCatalog _fieldCatalog;
+    private readonly PmdgNg3SdkFieldCatalog _fieldCatalog;
     private readonly PmdgNg3DataDecoder _decoder;
     private readonly DispatchProc _dispatchProc;
     private CancellationTokenSource? _cts;
@@ -32,7 +33,7 @@ public sealed class PmdgNativeSimConnectClient : IDisposable
 
     public PmdgNativeSimConnectClient(
         string clientName,
-        NorriLix.Desktop.Services.PmdgNg3SdkFieldCatalog fieldCatalog,
+        PmdgNg3SdkFieldCatalog fieldCatalog,
         PmdgNg3DataDecoder decoder)
     {
         _clientName = clientName;

@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using NorriLix.Desktop.Services;
 
 namespace NorriLix.Desktop.Adapters.Msfs;
 
@@ -8,9 +9,9 @@ namespace NorriLix.Desktop.Adapters.Msfs;
 /// </summary>
 public sealed class PmdgNg3DataDecoder
 {
-    private readonly NorriLix.Desktop.Services.PmdgNg3SdkFieldCatalog _fieldCatalog;
+    private readonly PmdgNg3SdkFieldCatalog _fieldCatalog;
 
-    public PmdgNg3DataDecoder(NorriLix.Desktop.Services.PmdgNg3SdkFieldCatalog fieldCatalog)
+    public PmdgNg3DataDecoder(PmdgNg3SdkFieldCatalog fieldCatalog)
     {
         _fieldCatalog = fieldCatalog;
     }
