@@ -151,8 +151,8 @@ public sealed class ChecklistRecognitionService : IDisposable
             engine.InitialSilenceTimeout = TimeSpan.FromSeconds(4);
             // Matches VoiceEndSilenceWindow, so both recognition paths end an utterance after the
             // same 450 ms of silence.
-            engine.EndSilenceTimeout = TimeSpan.FromMilliseconds(450);
-            engine.EndSilenceTimeoutAmbiguous = TimeSpan.FromMilliseconds(450);
+            engine.EndSilenceTimeout = VoiceEndSilenceWindow;
+            engine.EndSilenceTimeoutAmbiguous = VoiceEndSilenceWindow;
             _engine = engine;
         }
         catch (ArgumentException exception) when (exception.ParamName == "culture")
@@ -361,10 +361,9 @@ public sealed class ChecklistRecognitionService : IDisposable
 
                 // On timeout, voice heard but not yet followed by silence still counts as
                 // detected.
-                var detected = winner == detectionCompletion.Task
+                return winner == detectionCompletion.Task
                     ? await detectionCompletion.Task
                     : voiceDetected;
-                return detected;
             }
             finally
             {
