@@ -75,20 +75,20 @@ public static class AnnouncementRuleEngine
 
         // Fires only when the selector moves from a known non-zero position to 0 on the ground. A
         // null previous position does not count.
-        var ground2StarterEnabled = current.OnGround
+        var starter2MovedToGround = current.OnGround
             && previous.Starter2Position is not null
             && previous.Starter2Position != 0
             && current.Starter2Position == 0;
         var previousSafetyMovement = IsSafetyMovementSatisfied(previous);
         // Any of the three signals reports one PushbackStarted. The reason text names the starter
         // first, then a pushback change, then ground movement.
-        if (ground2StarterEnabled
+        if (starter2MovedToGround
             || !previousSafetyMovement && movingOnGround
             || !previous.PushbackActive && current.PushbackActive)
         {
             triggered.Add(new(
                 AnnouncementTrigger.PushbackStarted,
-                ground2StarterEnabled
+                starter2MovedToGround
                     ? "ENG2 starter selector moved to GRD."
                     : !previous.PushbackActive && current.PushbackActive
                         ? "Pushback/tow became active."
